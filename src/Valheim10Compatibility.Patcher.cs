@@ -841,7 +841,10 @@ namespace Valheim10Compatibility.Patcher
                     inj.Skip("Inventory.Changed()", "no 2-parameter Changed on this build");
                 }
             }
+        }
 
+        private static void PatchSmallAppendedParameters(ModuleDefinition module, Injector inj)
+        {
             // Heightmap.Poke(bool) -> Poke(int, bool)
             var heightmap = module.GetType("Heightmap");
             if (heightmap != null)
@@ -850,7 +853,7 @@ namespace Valheim10Compatibility.Patcher
                 if (native != null)
                 {
                     inj.Forward(heightmap, "Poke", native, Ps(P("delayed", module.TypeSystem.Boolean)),
-                        Plan(Arg.P(0), Arg.False()), "Heightmap.Poke(bool)");
+                        Plan(Arg.I4(0), Arg.P(0)), "Heightmap.Poke(bool)");
                 }
                 else
                 {

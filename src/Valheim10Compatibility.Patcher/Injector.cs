@@ -5,7 +5,6 @@ using System.Linq;
 using BepInEx.Logging;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
-using MonoMod.RuntimeDetour;
 
 namespace Valheim10Compatibility.Patcher
 {
@@ -84,7 +83,7 @@ namespace Valheim10Compatibility.Patcher
 
         public bool Forward(TypeDefinition type, string name, MethodDefinition target,
             IList<Tuple<string, TypeReference>> bridgeParams, IList<Arg> plan, string label,
-            bool isStatic = false, bool virtualCall = false, bool isConstructor = false)
+            bool forwarding = false, bool virtualCall = false, bool isConstructor = false)
         {
             if (target == null)
             {
@@ -109,7 +108,7 @@ namespace Valheim10Compatibility.Patcher
             }
 
             var attrs = MethodAttributes.Public | MethodAttributes.HideBySig;
-            if (isStatic)
+            if (forwarding)
             {
                 attrs |= MethodAttributes.Static;
             }
@@ -129,7 +128,7 @@ namespace Valheim10Compatibility.Patcher
             }
 
             var il = bridge.Body.GetILProcessor();
-            if (!isStatic)
+            if (!forwarding)
             {
                 il.Emit(OpCodes.Ldarg_0);
             }
@@ -264,9 +263,9 @@ namespace Valheim10Compatibility.Patcher
         // For bodies too custom for Forward's shape. Returns null when the method is already present
         // or the overload is refused; the caller fills the body and calls Commit.
         public MethodDefinition Begin(TypeDefinition type, string name, TypeReference returnType,
-            IList<Tuple<string, TypeReference>> bridgeParams, string label, bool isStatic, out bool ok)
+            IList<Tuple<string, TypeReference>> bridgeParams, string label, bool forwarding, out bool created)
         {
-            ok = false;
+            created = false;
             var wanted = bridgeParams.Select(p => p.Item2).ToList();
             if (type.Methods.Any(m => SameShape(m, name, wanted) && m.ReturnType.FullName == returnType.FullName))
             {
@@ -293,7 +292,7 @@ namespace Valheim10Compatibility.Patcher
                 return null;
             }
             var attrs = MethodAttributes.Public | MethodAttributes.HideBySig;
-            if (isStatic)
+            if (forwarding)
             {
                 attrs |= MethodAttributes.Static;
             }
@@ -302,7 +301,7 @@ namespace Valheim10Compatibility.Patcher
             {
                 bridge.Parameters.Add(new ParameterDefinition(p.Item1, ParameterAttributes.None, _module.ImportReference(p.Item2)));
             }
-            ok = true;
+            created = true;
             return bridge;
         }
 
