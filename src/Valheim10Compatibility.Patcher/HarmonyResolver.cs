@@ -61,81 +61,74 @@ namespace Valheim10Compatibility.Patcher
         }
 
         private static bool MethodPrefix(Type type, string name, Type[] parameters, ref MethodInfo __result) =>
-            ResolveMethod(type, name, parameters, false, ref __result);
+            Answer(() => parameters == null ? NativeMethod(type, name, false) : null, ref __result);
 
         private static bool DeclaredMethodPrefix(Type type, string name, Type[] parameters, ref MethodInfo __result) =>
-            ResolveMethod(type, name, parameters, true, ref __result);
+            Answer(() => parameters == null ? NativeMethod(type, name, true) : null, ref __result);
 
         private static bool FieldPrefix(Type type, string name, ref FieldInfo __result) =>
-            ResolveField(type, name, false, ref __result);
+            Answer(() => NativeField(type, name, false), ref __result);
 
         private static bool DeclaredFieldPrefix(Type type, string name, ref FieldInfo __result) =>
-            ResolveField(type, name, true, ref __result);
+            Answer(() => NativeField(type, name, true), ref __result);
 
-        // Returns false (skip the original) only when it answers the lookup itself.
-        private static bool ResolveMethod(Type type, string name, Type[] parameters, bool declared, ref MethodInfo result)
+        // Skips the original lookup only when the hook has an answer of its own; a failure leaves the lookup to Harmony.
+        private static bool Answer<T>(Func<T> resolve, ref T result) where T : class
         {
-            if (type == null || name == null || parameters != null)
-            {
-                return true;
-            }
+            T answer;
             try
             {
-                var methods = Candidates(type, declared, t => t.GetMethods(AccessTools.allDeclared).Where(m => m.Name == name).ToArray());
-                if (methods.Length < 2)
-                {
-                    return true;
-                }
-                var natives = methods.Where(m => !IsBridge(m)).ToList();
-                MethodInfo answer = null;
-                if (natives.Count == 1)
-                {
-                    answer = natives[0];
-                }
-                else if (natives.Count > 1 && Patcher.PreferredOverloads.TryGetValue(natives[0].DeclaringType.FullName + "." + name, out var preferred))
-                {
-                    answer = natives.FirstOrDefault(m => m.GetParameters().Select(p => p.ParameterType.Name).SequenceEqual(preferred));
-                }
-                if (answer == null)
-                {
-                    return true;
-                }
-                result = answer;
-                return false;
+                answer = resolve();
             }
             catch (Exception)
             {
                 return true;
             }
+            if (answer == null)
+            {
+                return true;
+            }
+            result = answer;
+            return false;
         }
 
-        private static bool ResolveField(Type type, string name, bool declared, ref FieldInfo result)
+        private static MethodInfo NativeMethod(Type type, string name, bool declared)
+        {
+            if (type == null || name == null)
+            {
+                return null;
+            }
+            var methods = Candidates(type, declared, t => t.GetMethods(AccessTools.allDeclared).Where(m => m.Name == name).ToArray());
+            if (methods.Length < 2)
+            {
+                return null;
+            }
+            var natives = methods.Where(m => !IsBridge(m)).ToList();
+            if (natives.Count == 1)
+            {
+                return natives[0];
+            }
+            if (natives.Count > 1 && Patcher.PreferredOverloads.TryGetValue(natives[0].DeclaringType.FullName + "." + name, out var preferred))
+            {
+                return natives.FirstOrDefault(m => m.GetParameters().Select(p => p.ParameterType.Name).SequenceEqual(preferred));
+            }
+            return null;
+        }
+
+        private static FieldInfo NativeField(Type type, string name, bool declared)
         {
             if (type == null || !AmbiguityGuard.AliasedFieldNames.Contains(name))
             {
-                return true;
+                return null;
             }
-            try
+            var fields = Candidates(type, declared, t => t.GetFields(AccessTools.allDeclared).Where(f => f.Name == name).ToArray());
+            if (fields.Length < 2)
             {
-                var fields = Candidates(type, declared, t => t.GetFields(AccessTools.allDeclared).Where(f => f.Name == name).ToArray());
-                if (fields.Length < 2)
-                {
-                    return true;
-                }
-                var shape = _guard?.OldFieldShapeFor(fields[0].DeclaringType.FullName + "::" + name, CallerAssemblyName());
-                var answer = fields.FirstOrDefault(f => shape != null && f.FieldType.Name == shape)
-                    ?? fields.FirstOrDefault(f => !IsBridge(f));
-                if (answer == null)
-                {
-                    return true;
-                }
-                result = answer;
-                return false;
+                return null;
             }
-            catch (Exception)
-            {
-                return true;
-            }
+            var shape = _guard?.OldFieldShapeFor(fields[0].DeclaringType.FullName + "::" + name, CallerAssemblyName());
+            return fields.FirstOrDefault(f => shape != null && f.FieldType.Name == shape)
+                ?? fields.FirstOrDefault(f => !IsBridge(f));
         }
 
         // The members of that name that the original lookup would consider: the declared ones, or those of the nearest
