@@ -239,6 +239,31 @@ namespace Valheim10Compatibility.Patcher
             il.Emit(OpCodes.Ldc_I4, v);
         }
 
+        private static Instruction LoadConstant(ILProcessor il, object value)
+        {
+            if (value == null)
+            {
+                return il.Create(OpCodes.Ldnull);
+            }
+            if (value is string)
+            {
+                return il.Create(OpCodes.Ldstr, (string)value);
+            }
+            if (value is float)
+            {
+                return il.Create(OpCodes.Ldc_R4, (float)value);
+            }
+            if (value is double)
+            {
+                return il.Create(OpCodes.Ldc_R8, (double)value);
+            }
+            if (value is long || value is ulong)
+            {
+                return il.Create(OpCodes.Ldc_I8, value is long ? (long)value : unchecked((long)(ulong)value));
+            }
+            return il.Create(OpCodes.Ldc_I4, unchecked((int)Convert.ToInt64(value)));
+        }
+
         public MethodDefinition Find(TypeDefinition type, string name, Func<MethodDefinition, bool> pred)
         {
             return type == null ? null
@@ -409,10 +434,24 @@ namespace Valheim10Compatibility.Patcher
                 _log.LogInfo("present as regular field, no de-literalization needed: " + label);
                 return false;
             }
+            var value = f.Constant;
             f.Attributes &= ~FieldAttributes.Literal;
             f.Attributes &= ~FieldAttributes.HasDefault;
             f.HasConstant = false;
             f.Constant = null;
+            // The static constructor now assigns the former constant's value.
+            var cctor = type.Methods.FirstOrDefault(x => x.IsConstructor && x.IsStatic);
+            if (cctor == null)
+            {
+                cctor = new MethodDefinition(".cctor", MethodAttributes.Private | MethodAttributes.Static | MethodAttributes.HideBySig
+                    | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, _module.TypeSystem.Void);
+                cctor.Body.GetILProcessor().Emit(OpCodes.Ret);
+                type.Methods.Add(cctor);
+            }
+            var il = cctor.Body.GetILProcessor();
+            var first = cctor.Body.Instructions[0];
+            il.InsertBefore(first, LoadConstant(il, value));
+            il.InsertBefore(first, il.Create(OpCodes.Stsfld, f));
             Injected++;
             _log.LogInfo("Injected " + label + " (de-literalized const -> static field for ldsfld compatibility)");
             return true;

@@ -101,12 +101,19 @@ namespace Valheim10Compatibility.Tests
         [Fact]
         public void ZRoutedRpcEverybodyIsReadWithLdsfld()
         {
-            var field = _game.Type("ZRoutedRpc").GetField("Everybody");
-            var read = new DynamicMethod("ReadEverybody", typeof(long), Type.EmptyTypes, true);
-            var il = read.GetILGenerator();
-            il.Emit(OpCodes.Ldsfld, field);
-            il.Emit(OpCodes.Ret);
-            Assert.Equal(0L, read.Invoke(null, null));
+            object ReadEverybody(PatchedGame game)
+            {
+                var read = new DynamicMethod("ReadEverybody", typeof(long), Type.EmptyTypes, true);
+                var il = read.GetILGenerator();
+                il.Emit(OpCodes.Ldsfld, game.Type("ZRoutedRpc").GetField("Everybody"));
+                il.Emit(OpCodes.Ret);
+                return read.Invoke(null, null);
+            }
+            Assert.Equal(0L, ReadEverybody(_game));
+
+            // The former constant's value is kept, not reset to zero.
+            var other = Harness.Patch(module => module.GetType("ZRoutedRpc")?.Fields.Single(f => f.Name == "Everybody").Constant = 42L);
+            Assert.Equal(42L, ReadEverybody(other));
         }
 
         [Fact]
