@@ -191,7 +191,7 @@ namespace Valheim10Compatibility.Patcher
                     inj.Forward(stringExt, "GetStableHashCode", impl,
                         Ps(P("str", module.TypeSystem.String)),
                         Plan(Arg.P(0), Arg.True()),
-                        "StringExtensionMethods.GetStableHashCode(string)", forwarding: true);
+                        "StringExtensionMethods.GetStableHashCode(string)", isStatic: true);
                 }
             }
 
@@ -203,7 +203,7 @@ namespace Valheim10Compatibility.Patcher
                 inj.Forward(zInput, "get_mousePosition", pointer,
                     Ps(),
                     Plan(),
-                    "ZInput.get_mousePosition() -> pointerPosition", forwarding: true);
+                    "ZInput.get_mousePosition() -> pointerPosition", isStatic: true);
             }
         }
 
@@ -284,7 +284,7 @@ namespace Valheim10Compatibility.Patcher
             }
 
             bool created;
-            var bridge = inj.Begin(zdo, "GetSector", inj.Vector2i, Ps(), "ZDO.GetSector() -> Vector2i", forwarding: false, created: out created);
+            var bridge = inj.Begin(zdo, "GetSector", inj.Vector2i, Ps(), "ZDO.GetSector() -> Vector2i", isStatic: false, created: out created);
             if (!created) return;
             var tmp = new VariableDefinition(module.ImportReference(inj.Vector2s));
             bridge.Body.Variables.Add(tmp);
@@ -337,7 +337,7 @@ namespace Valheim10Compatibility.Patcher
                 Ps(P("zoneID", inj.Vector2i)), Plan(Arg.V2s(0)), "ZoneSystem.IsZoneLoaded(Vector2i)");
 
             inj.Forward(zs, "GetZonePos", Find("GetZonePos", 1),
-                Ps(P("id", inj.Vector2i)), Plan(Arg.V2s(0)), "ZoneSystem.GetZonePos(Vector2i)", forwarding: true);
+                Ps(P("id", inj.Vector2i)), Plan(Arg.V2s(0)), "ZoneSystem.GetZonePos(Vector2i)", isStatic: true);
 
             // GetZone(Vector3) returns Vector2s in 1.0; the pre-1.0 contract returns Vector2i.
             var zoneV3 = inj.Find(zs, "GetZone", m => m.IsStatic && m.Parameters.Count == 1
@@ -354,7 +354,7 @@ namespace Valheim10Compatibility.Patcher
                 {
                     bool created;
                     var br = inj.Begin(zs, "GetZone", inj.Vector2i,
-                        Ps(P("point", zoneV3.Parameters[0].ParameterType)), "ZoneSystem.GetZone(Vector3) -> Vector2i", forwarding: true, created: out created);
+                        Ps(P("point", zoneV3.Parameters[0].ParameterType)), "ZoneSystem.GetZone(Vector3) -> Vector2i", isStatic: true, created: out created);
                     if (created)
                     {
                         var tmp = new VariableDefinition(module.ImportReference(inj.Vector2s));
@@ -423,14 +423,14 @@ namespace Valheim10Compatibility.Patcher
             inj.Forward(zns, "InActiveArea", inActive,
                 Ps(P("zone", inj.Vector2i), P("refCenterZone", inj.Vector2i)),
                 Plan(Arg.ZonePos(0), Arg.V2s(1)),
-                "ZNetScene.InActiveArea(Vector2i zone, Vector2i refCenterZone) -> InActiveArea(GetZonePos(zone), refCenterZone)", forwarding: true);
+                "ZNetScene.InActiveArea(Vector2i zone, Vector2i refCenterZone) -> InActiveArea(GetZonePos(zone), refCenterZone)", isStatic: true);
 
             if (inActiveV3 != null)
             {
                 inj.Forward(zns, "InActiveArea", inActiveV3,
                     Ps(P("zone", inj.Vector2i), P("refPoint", inActiveV3.Parameters[1].ParameterType)),
                     Plan(Arg.ZonePos(0), Arg.P(1)),
-                    "ZNetScene.InActiveArea(Vector2i zone, Vector3 refPoint) -> InActiveArea(GetZonePos(zone), refPoint)", forwarding: true);
+                    "ZNetScene.InActiveArea(Vector2i zone, Vector3 refPoint) -> InActiveArea(GetZonePos(zone), refPoint)", isStatic: true);
             }
             else
             {
@@ -504,7 +504,7 @@ namespace Valheim10Compatibility.Patcher
 
             bool created;
             var bridge = inj.Begin(zm, name, module.TypeSystem.Void,
-                Ps(P("sector", inj.Vector2i), P("objects", native.Parameters[1].ParameterType)), what, forwarding: false, created: out created);
+                Ps(P("sector", inj.Vector2i), P("objects", native.Parameters[1].ParameterType)), what, isStatic: false, created: out created);
             if (!created) return;
 
             var visitedRef = module.ImportReference(visited);
@@ -557,7 +557,7 @@ namespace Valheim10Compatibility.Patcher
 
             bool created;
             var br = inj.Begin(zm, "SectorToIndex", module.TypeSystem.Int32,
-                Ps(P("s", inj.Vector2i)), "ZDOMan.SectorToIndex(Vector2i) -> int (pre-1.0 contract, -1 when out of range)", forwarding: false, created: out created);
+                Ps(P("s", inj.Vector2i)), "ZDOMan.SectorToIndex(Vector2i) -> int (pre-1.0 contract, -1 when out of range)", isStatic: false, created: out created);
             if (!created) return;
             var tmp = new VariableDefinition(module.ImportReference(native.ReturnType));
             br.Body.Variables.Add(tmp);
@@ -614,7 +614,7 @@ namespace Valheim10Compatibility.Patcher
                 inj.Forward(itemDrop, "OnCreateNew", native,
                     Ps(P(native.Parameters[0].Name, native.Parameters[0].ParameterType)),
                     PassThroughPlus(1, Arg.False()),
-                    "ItemDrop.OnCreateNew(" + firstParam + ")", forwarding: true);
+                    "ItemDrop.OnCreateNew(" + firstParam + ")", isStatic: true);
             }
 
             // ItemDrop.ItemData.GetTooltip: 5 parameters -> + trailing bool (passed false).
@@ -627,7 +627,7 @@ namespace Valheim10Compatibility.Patcher
                     var five = native.Parameters.Take(5).Select(p => P(p.Name, p.ParameterType)).ToList();
                     inj.Forward(itemData, "GetTooltip", native, five,
                         PassThroughPlus(5, Arg.False()),
-                        "ItemDrop.ItemData.GetTooltip(ItemData, int, bool, float, int)", forwarding: true);
+                        "ItemDrop.ItemData.GetTooltip(ItemData, int, bool, float, int)", isStatic: true);
                 }
                 else
                 {
@@ -649,12 +649,12 @@ namespace Valheim10Compatibility.Patcher
             var zdoType = native.Parameters[1].ParameterType;
             inj.Forward(itemDrop, name, native,
                 Ps(P("index", module.TypeSystem.Int32), P("itemData", itemType), P("zdo", zdoType)),
-                Plan(Arg.P(1), Arg.P(2), Arg.P(0)), "ItemDrop." + name + "(int, ItemData, ZDO)", forwarding: true);
+                Plan(Arg.P(1), Arg.P(2), Arg.P(0)), "ItemDrop." + name + "(int, ItemData, ZDO)", isStatic: true);
             if (bridgeTwoArg)
             {
                 inj.Forward(itemDrop, name, native,
                     Ps(P("itemData", itemType), P("zdo", zdoType)),
-                    Plan(Arg.P(0), Arg.P(1), Arg.I4(-1)), "ItemDrop." + name + "(ItemData, ZDO)", forwarding: true);
+                    Plan(Arg.P(0), Arg.P(1), Arg.I4(-1)), "ItemDrop." + name + "(ItemData, ZDO)", isStatic: true);
             }
         }
 

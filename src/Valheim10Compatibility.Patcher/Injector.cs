@@ -83,7 +83,7 @@ namespace Valheim10Compatibility.Patcher
 
         public bool Forward(TypeDefinition type, string name, MethodDefinition target,
             IList<Tuple<string, TypeReference>> bridgeParams, IList<Arg> plan, string label,
-            bool forwarding = false, bool virtualCall = false, bool isConstructor = false)
+            bool isStatic = false, bool virtualCall = false, bool isConstructor = false)
         {
             if (target == null)
             {
@@ -108,7 +108,7 @@ namespace Valheim10Compatibility.Patcher
             }
 
             var attrs = MethodAttributes.Public | MethodAttributes.HideBySig;
-            if (forwarding)
+            if (isStatic)
             {
                 attrs |= MethodAttributes.Static;
             }
@@ -128,7 +128,7 @@ namespace Valheim10Compatibility.Patcher
             }
 
             var il = bridge.Body.GetILProcessor();
-            if (!forwarding)
+            if (!isStatic)
             {
                 il.Emit(OpCodes.Ldarg_0);
             }
@@ -288,7 +288,7 @@ namespace Valheim10Compatibility.Patcher
         // For bodies too custom for Forward's shape. Returns null when the method is already present
         // or the overload is refused; the caller fills the body and calls Commit.
         public MethodDefinition Begin(TypeDefinition type, string name, TypeReference returnType,
-            IList<Tuple<string, TypeReference>> bridgeParams, string label, bool forwarding, out bool created)
+            IList<Tuple<string, TypeReference>> bridgeParams, string label, bool isStatic, out bool created)
         {
             created = false;
             var wanted = bridgeParams.Select(p => p.Item2).ToList();
@@ -317,7 +317,7 @@ namespace Valheim10Compatibility.Patcher
                 return null;
             }
             var attrs = MethodAttributes.Public | MethodAttributes.HideBySig;
-            if (forwarding)
+            if (isStatic)
             {
                 attrs |= MethodAttributes.Static;
             }
