@@ -240,11 +240,11 @@ namespace Valheim10Compatibility.Patcher
                         }
                     }
                     if (!hasLiteral) continue;
-                    bool viaTraverse = calledAccess.Any(c => c.DeclaringType.FullName == "HarmonyLib.AccessTools" &&
+                    bool viaAccessTools = calledAccess.Any(c => c.DeclaringType.FullName == "HarmonyLib.AccessTools" &&
                                                              (c.Name == "Field" || c.Name == "DeclaredField"));
                     Add(calledAccess.Any(c => (c.DeclaringType.FullName == "System.Type" && c.Name == "GetField") ||
                                               (c.DeclaringType.FullName == "HarmonyLib.Traverse" && c.Name == "Field") ||
-                                              c.DeclaringType.FullName == "HarmonyLib.AccessTools" && c.Name == "FieldRefAccess") || !viaTraverse
+                                              c.DeclaringType.FullName == "HarmonyLib.AccessTools" && c.Name == "FieldRefAccess") || !viaAccessTools
                         ? _reflectFatal : _reflectHooked, fieldName, $"{plugin} ({type.Name}.{method.Name})");
                 }
             }
