@@ -819,12 +819,12 @@ namespace Valheim10Compatibility.Patcher
                 }
 
                 // AddItem(string, int, float, Vector2i, bool, int, int, long, string, Dictionary, int, bool) -> + two trailing bools (passed false)
-                var f13 = inj.Find(inv, "AddItem", m => m.Parameters.Count == 14
+                var f12 = inj.Find(inv, "AddItem", m => m.Parameters.Count == 14
                     && m.Parameters[0].ParameterType.FullName == "System.String" && m.Parameters[3].ParameterType.Name == "Vector2i");
-                if (f13 != null)
+                if (f12 != null)
                 {
-                    var thirteen = f13.Parameters.Take(12).Select(p => P(p.Name, p.ParameterType)).ToList();
-                    inj.Forward(inv, "AddItem", f13, thirteen.ToList(),
+                    var twelve = f12.Parameters.Take(12).Select(p => P(p.Name, p.ParameterType)).ToList();
+                    inj.Forward(inv, "AddItem", f12, twelve,
                         PassThroughPlus(12, Arg.False(), Arg.False()),
                         "Inventory.AddItem(string, int, float, Vector2i, bool, int, int, long, string, Dictionary, int, bool)");
                 }
