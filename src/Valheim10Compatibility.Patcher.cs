@@ -725,14 +725,14 @@ namespace Valheim10Compatibility.Patcher
             }
 
             // MessageHud.ShowMessage: 5 parameters -> + trailing bool (passed true)
-            var md = module.GetType("MessageHud");
-            if (md != null)
+            var messageHud = module.GetType("MessageHud");
+            if (messageHud != null)
             {
-                var native = inj.Find(md, "ShowMessage", m => m.Parameters.Count == 6);
+                var native = inj.Find(messageHud, "ShowMessage", m => m.Parameters.Count == 6);
                 if (native != null)
                 {
                     var five = native.Parameters.Take(5).Select(p => P(p.Name, p.ParameterType)).ToList();
-                    inj.Forward(md, "ShowMessage", native, five,
+                    inj.Forward(messageHud, "ShowMessage", native, five,
                         PassThroughPlus(5, Arg.True()),
                         "MessageHud.ShowMessage(MessageType, string, int, Sprite, bool)");
                 }
