@@ -670,7 +670,7 @@ namespace Valheim10Compatibility.Patcher
                 foreach (var actionType in new[] { "ConsoleEvent", "ConsoleEventFailable" })
                 {
                     var native = consoleCommand.Methods.FirstOrDefault(m => m.IsConstructor && m.Parameters.Count == 13
-                        && (m as MethodDefinition).Parameters[2].ParameterType.Name == actionType);
+                        && m.Parameters[2].ParameterType.Name == actionType);
 
                     string what = "Terminal.ConsoleCommand..ctor(string, string, " + actionType + ", bool x5, ConsoleOptionsFetcher, bool x3) [12-arg pre-1.0 form]";
                     if (native == null)
