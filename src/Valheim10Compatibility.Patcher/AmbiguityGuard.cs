@@ -241,7 +241,7 @@ namespace Valheim10Compatibility.Patcher
                     }
                     if (!hasLiteral) continue;
                     bool viaAccessTools = calledAccess.Any(c => c.DeclaringType.FullName == "HarmonyLib.AccessTools" &&
-                                                             (c.Name == "Field" || c.Name == "DeclaredField"));
+                                                                (c.Name == "Field" || c.Name == "DeclaredField"));
                     Add(calledAccess.Any(c => (c.DeclaringType.FullName == "System.Type" && c.Name == "GetField") ||
                                               (c.DeclaringType.FullName == "HarmonyLib.Traverse" && c.Name == "Field") ||
                                               c.DeclaringType.FullName == "HarmonyLib.AccessTools" && c.Name == "FieldRefAccess") || !viaAccessTools
